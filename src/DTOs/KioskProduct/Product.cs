@@ -1,0 +1,3 @@
+namespace ObriRel.DranoLia.DTOs.KioskProduct
+{
+}
