@@ -7,15 +7,11 @@ using Resto.Front.Api.Attributes;
 using Newtonsoft.Json;
 using ObriRel.DranoLia.Services;
 
-using Get.Component.ExternalOperations.Models.Clients;
 using Get.Component.KioskExternalOperations.Handlers;
 using Get.Component.KioskExternalOperations;
 using Get.Component.KioskExternalOperations.Enums;
 using ObriRel.DranoLia.Interfaces;
 using Get.Component.KioskExternalOperations.Models.Loyalty;
-using Get.Component.KioskExternalOperations.Models.Offers;
-using Get.Component.KioskExternalOperations.Models.Payment;
-using Get.Component.KioskExternalOperations.Uow;
 using ObriRel.DranoLia.DTOs.ExternalData;
 using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Orders;

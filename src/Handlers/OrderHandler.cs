@@ -268,7 +268,7 @@ namespace ObriRel.DranoLia.Handlers
                 os.DeletePrintedOrderItems(
                     "Удаление подарочных блюд", WriteoffOptions.WithoutWriteoff(
                     PluginContext.Operations.GetActiveRemovalTypes().First(rt => rt.WriteoffType ==
-                    WriteoffType.Nothing)), order, new IOrderProductItem[] { item },
+                    WriteoffType.None)), order, new IOrderProductItem[] { item },
                     credentials);
             }
         }

@@ -13,12 +13,12 @@ namespace ObriRel.DranoLia.Interfaces
         /// Receives the order, user and view manager as one tuple, so it can be wired directly to
         /// an event stream.
         /// </summary>
-        void OrderDeleted((IOrder, IUser, IViewManager) tuple);
+        void OrderDeleted((IOrder Order, IUser User, IViewManager ViewManager) tuple);
         /// <summary>
         /// Each offer is a pair of strings; hold items are passed so applied gifts are recorded
         /// with the hold.
         /// </summary>
-        void ApplyGiftOffers(List<(string, string)> offers, IOperationService os, IOrder order, List<HoldItem> holdItems);
+        void ApplyGiftOffers(List<(string Id, string Comment)> offers, IOperationService os, IOrder order, List<HoldItem> holdItems);
         bool RemoveGiftItems(List<string> offers, IOperationService os, IOrder order, List<HoldItem> holdItems);
     }
 }

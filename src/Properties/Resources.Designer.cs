@@ -93,7 +93,7 @@ namespace ObriRel.DranoLia.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Отсутствовали или некорректны параметры плагина.
+        ///   Looks up a localized string similar to Отсутствовали или некорректны параметры плагина: {0}.
         /// </summary>
         internal static string InvalidConfigParams {
             get {

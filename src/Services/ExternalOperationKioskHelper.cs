@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Get.Component.ExternalOperations.Exeptions;
-using GetKiosk.Shared.Mapper;
 using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Editors;
