@@ -226,6 +226,8 @@ namespace ObriRel.DranoLia.Processors
                         Ref = holdResponse.Items.FirstOrDefault(i => i.AccountRef == groupId).Ref,
                         OfferGroupId = groupId
                     });
+                    bonusHold.IsHold = true;
+                    bonusHold.CustomerCode = customerInfo.Code;
 
                     _externalOperationKioskHelper.AddHoldInfoExternalData(loyaltyHoldPaymentRequest.OrderId, bonusHold,
                         PaymentItemDataKey);

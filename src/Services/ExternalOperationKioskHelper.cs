@@ -102,8 +102,9 @@ namespace ObriRel.DranoLia.Services
         }
 
         /// <summary>
-        /// Returns true when there is no active hold, so a missing hold never blocks cleanup. Only
-        /// hold entries with at least one offer item are sent for cancellation.
+        /// Returns true when there is no active hold, so a missing hold never blocks cleanup. Gift
+        /// hold entries are sent for cancellation only with at least one offer item; money entries,
+        /// which have no offer items, always.
         /// </summary>
         public bool CancelHold(Guid orderId, ExternalDataHoldInfo holdExternalData,
             string customerCode, BonusType bonusType = BonusType.Gift)
@@ -113,7 +114,7 @@ namespace ObriRel.DranoLia.Services
                 PluginContext.Log.Info("Start cancel hold");
 
                 var items = new List<CancelHoldBonusItemRequest>();
-                var holdItems = holdExternalData.HoldItems.Where(i => i.OfferItemsByProductId.Count > 0);
+                var holdItems = holdExternalData.HoldItems.Where(i => i.OfferItemsByProductId == null || i.OfferItemsByProductId.Count > 0);
                 foreach (var offerItem in holdItems)
                 {
                     items.Add(new CancelHoldBonusItemRequest
@@ -234,10 +235,6 @@ namespace ObriRel.DranoLia.Services
         {
             try
             {
-                // This first call's result is ignored, and the next line runs the cancel again, so
-                // a cancel request is sent twice for each hold.
-                CancelHoldBonusesAndGifts(orderId);
-
                 if (!CancelHoldBonusesAndGifts(orderId)) return;
 
                 var order = PluginContext.Operations.GetOrderById(orderId);

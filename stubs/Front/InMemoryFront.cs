@@ -37,6 +37,7 @@ namespace Resto.Front.Api.InMemory
         private readonly BlockingCollection<Action> _notifications = new();
         private readonly object _pendingSync = new();
         private int _pending;
+        private int _lastItemNumber;
         private int _moduleId;
         private IFrontPlugin _plugin;
 
@@ -207,6 +208,9 @@ namespace Resto.Front.Api.InMemory
                 return _data.Orders.FirstOrDefault(o => o.Id == order.Id)?.ExternalData.GetValueOrDefault(key);
         }
 
+        /// <summary>New items are numbered in order, so that a run can name them: ff000000-0000-0000-0000-000000000001, ...</summary>
+        private Guid NewItemId() => new($"ff000000-0000-0000-0000-{Interlocked.Increment(ref _lastItemNumber):D12}");
+
         private Order LiveOrder(Guid id) =>
             _data.Orders.FirstOrDefault(o => o.Id == id) ?? throw new EntityModifiedException($"Order {id} no longer exists");
 
@@ -300,7 +304,7 @@ namespace Resto.Front.Api.InMemory
                 {
                     stub.Created = new OrderProductItem
                     {
-                        Id = Guid.NewGuid(), ProductId = product.Id, Product = product, Amount = amount,
+                        Id = _front.NewItemId(), ProductId = product.Id, Product = product, Amount = amount,
                         Price = product.Price, Status = OrderItemStatus.Added
                     };
                     o.Items.Add(stub.Created);
