@@ -41,7 +41,7 @@ namespace ObriRel.DranoLia.Example
             Loyalty = InMemoryLoyaltyService.Load(Path.Combine(data, "loyalty.json"));
             Loyalty.Output = output;
             Plugin = Front.StartPlugin<DranoLiaPlugin>();
-            Loyalty.Register(Front, Settings.Default.ServiceNameDranoLia);
+            if (Running) Loyalty.Register(Front, Settings.Default.ServiceNameDranoLia);
             Front.WaitForNotifications();
         }
 
