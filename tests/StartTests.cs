@@ -23,6 +23,7 @@ namespace ObriRel.DranoLia.Tests
         [Fact]
         public void AMissingSettingIsNamedAndThePluginShutsDown()
         {
+            var configured = Settings.Default.ServiceNameDranoLia;
             Settings.Default["ServiceNameDranoLia"] = "";
             try
             {
@@ -35,7 +36,7 @@ namespace ObriRel.DranoLia.Tests
             }
             finally
             {
-                Settings.Default.Reload();
+                Settings.Default["ServiceNameDranoLia"] = configured;
             }
         }
 

@@ -2,6 +2,7 @@
 // the plug-in and the other stand-ins call, written from those callers. InMemoryFront implements it.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Resto.Front.Api.Data.Assortment;
 using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Orders;
@@ -101,7 +102,6 @@ namespace Resto.Front.Api.Data.Common
 {
     public enum EntityEventType
     {
-        Created,
         Updated,
         Removed
     }
@@ -149,7 +149,6 @@ namespace Resto.Front.Api.Data.Assortment
     public interface IProductSize
     {
         Guid Id { get; }
-        string Name { get; }
     }
 }
 
@@ -158,7 +157,6 @@ namespace Resto.Front.Api.Data.Organization
     public interface ITerminalsGroup
     {
         Guid Id { get; }
-        string Name { get; }
     }
 }
 
@@ -166,8 +164,6 @@ namespace Resto.Front.Api.Data.Organization.Sections
 {
     public interface IRestaurantSection
     {
-        Guid Id { get; }
-        string Name { get; }
         ITerminalsGroup TerminalsGroup { get; }
     }
 }
@@ -186,10 +182,8 @@ namespace Resto.Front.Api.Data.Payments
 
     public interface IPaymentItem
     {
-        Guid Id { get; }
         IPaymentType Type { get; }
         decimal Sum { get; }
-        bool IsProcessed { get; }
     }
 
     public class ExternalPaymentItemAdditionalData
@@ -202,13 +196,10 @@ namespace Resto.Front.Api.Data.Security
 {
     public interface ICredentials
     {
-        IUser User { get; }
     }
 
     public interface IUser
     {
-        Guid Id { get; }
-        string Name { get; }
     }
 }
 
@@ -224,7 +215,6 @@ namespace Resto.Front.Api.Data.Orders
     public enum OrderStatus
     {
         New,
-        Bill,
         Closed,
         Deleted
     }
@@ -233,10 +223,7 @@ namespace Resto.Front.Api.Data.Orders
     public enum OrderItemStatus
     {
         Added,
-        Printed,
-        Cooking,
-        Cooked,
-        Served
+        Printed
     }
 
     public static class OrderItemCourse
@@ -247,14 +234,11 @@ namespace Resto.Front.Api.Data.Orders
     public enum WriteoffType
     {
         None,
-        Cafe,
-        Waiter,
-        User
+        Cafe
     }
 
     public interface IRemovalType
     {
-        Guid Id { get; }
         string Name { get; }
         WriteoffType WriteoffType { get; }
     }
@@ -268,7 +252,6 @@ namespace Resto.Front.Api.Data.Orders
 
     public interface IClient
     {
-        Guid Id { get; }
         string Name { get; }
     }
 
@@ -290,8 +273,6 @@ namespace Resto.Front.Api.Data.Orders
 
     public interface IOrderGuestItem
     {
-        Guid Id { get; }
-        string Name { get; }
     }
 
     public interface IOrderItem
@@ -420,7 +401,7 @@ namespace Resto.Front.Api.Extensions
 
         public static void DeletePrintedOrderItems(this IOperationService os, string comment, WriteoffOptions options,
             IOrder order, IEnumerable<IOrderProductItemStub> items, ICredentials credentials) =>
-            Submit(os, credentials, s => s.DeletePrintedOrderItems(comment, options, order, new List<IOrderProductItemStub>(items).ToArray()));
+            Submit(os, credentials, s => s.DeletePrintedOrderItems(comment, options, order, items.ToArray()));
 
         /// <summary>Returns the payment item as the order holds it after the submit.</summary>
         public static IPaymentItem AddExternalPaymentItem(this IOperationService os, decimal sum, bool isProcessed,

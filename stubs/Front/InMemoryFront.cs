@@ -30,7 +30,7 @@ namespace Resto.Front.Api.InMemory
         private readonly object _sync = new();
         private readonly Catalogue _data;
         private readonly string _dataStorageDirectory;
-        private readonly User _cashier = new() { Id = Guid.NewGuid(), Name = "Cashier" };
+        private readonly User _cashier = new() { Name = "Cashier" };
         private readonly Dictionary<(int, string, string), Func<string, string>> _externalOperations = new();
         private readonly Subject<EntityChangedEventArgs<IOrder>> _orderChanged = new();
         private readonly Subject<(IOrder Order, IUser User, IViewManager ViewManager)> _beforeDeleteOrder = new();
@@ -360,7 +360,7 @@ namespace Resto.Front.Api.InMemory
                 string comment, IPaymentType paymentType, IOrder order) =>
                 Add(order, o => o.Payments.Add(new PaymentItem
                 {
-                    Id = Guid.NewGuid(), Type = paymentType, Sum = sum, IsProcessed = isProcessed,
+                    Type = paymentType, Sum = sum, IsProcessed = isProcessed,
                     AdditionalData = additionalData?.CustomData, Comment = comment
                 }));
         }

@@ -112,9 +112,7 @@ namespace Resto.Front.Api.InMemory
 
     public sealed class User : IUser, ICredentials
     {
-        public Guid Id { get; set; }
         public string Name { get; set; }
-        IUser ICredentials.User => this;
     }
 
     public sealed class OrderGuest : IOrderGuestItem
@@ -156,7 +154,6 @@ namespace Resto.Front.Api.InMemory
 
     public sealed class PaymentItem : IPaymentItem
     {
-        public Guid Id { get; set; }
         public IPaymentType Type { get; set; }
         public decimal Sum { get; set; }
         public bool IsProcessed { get; set; }

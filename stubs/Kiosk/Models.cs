@@ -42,7 +42,6 @@ namespace Get.Component.KioskExternalOperations.Enums
     public enum IdentifierType
     {
         Phone,
-        Card,
         Qr
     }
 
@@ -56,7 +55,6 @@ namespace Get.Component.KioskExternalOperations.Models.Common
 {
     public class Message
     {
-        public string Text { get; set; }
     }
 
     public class AdditionalInfo
@@ -85,7 +83,6 @@ namespace Get.Component.KioskExternalOperations.Models.Common.Requests
 
     public class GetImageRequest
     {
-        public string ImageId { get; set; }
     }
 }
 
@@ -106,7 +103,6 @@ namespace Get.Component.KioskExternalOperations.Models.Loyalty.Media
 {
     public class Media
     {
-        public string ImageId { get; set; }
     }
 }
 
