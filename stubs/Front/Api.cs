@@ -84,7 +84,7 @@ namespace Resto.Front.Api
         /// <summary>Every registered operation as (module id, service name, operation name).</summary>
         IReadOnlyList<(int, string, string)> GetExternalOperations();
         TResponse CallExternalOperation<TRequest, TResponse>(int moduleId, string serviceName, string operationName, TRequest request);
-        IDisposable RegisterExternalOperation<TRequest, TResponse>(string serviceName, string operationName, Func<TRequest, TResponse> handler);
+        void RegisterExternalOperation<TRequest, TResponse>(string serviceName, string operationName, Func<TRequest, TResponse> handler);
     }
 }
 

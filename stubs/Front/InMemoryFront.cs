@@ -241,14 +241,13 @@ namespace Resto.Front.Api.InMemory
             lock (_externalOperations) return _externalOperations.Keys.ToList();
         }
 
-        public IDisposable RegisterExternalOperation<TRequest, TResponse>(string serviceName, string operationName,
+        public void RegisterExternalOperation<TRequest, TResponse>(string serviceName, string operationName,
             Func<TRequest, TResponse> handler)
         {
             var key = (_moduleId, serviceName, operationName);
             lock (_externalOperations)
                 _externalOperations[key] = json => JsonConvert.SerializeObject(handler(JsonConvert.DeserializeObject<TRequest>(json)));
             Info($"External operation {serviceName}.{operationName} registered for module {_moduleId}");
-            return new Registration(() => { lock (_externalOperations) _externalOperations.Remove(key); });
         }
 
         /// <summary>Hands the request over as JSON, as between two plug-ins; exceptions of the operation pass through.</summary>
@@ -260,13 +259,6 @@ namespace Resto.Front.Api.InMemory
                     throw new InvalidOperationException(
                         $"No external operation {serviceName}.{operationName} is registered for module {moduleId}");
             return JsonConvert.DeserializeObject<TResponse>(operation(JsonConvert.SerializeObject(request)));
-        }
-
-        private sealed class Registration : IDisposable
-        {
-            private readonly Action _remove;
-            public Registration(Action remove) => _remove = remove;
-            public void Dispose() => _remove();
         }
 
         private sealed class NewItemStub : INewOrderProductItemStub
