@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using GetKiosk.Shared.Models;
+using ObriRel.DranoLia.Example;
 using ObriRel.DranoLia.Extensions;
 using ObriRel.DranoLia.Handlers;
 using ObriRel.DranoLia.Interfaces;
@@ -26,6 +28,43 @@ namespace ObriRel.DranoLia.Tests
             Assert.NotEqual(before, hold.HoldItems.Single().Ref);
             Assert.Equal(0, terminal.Loyalty.Balance(Kiosk.Dessert));
             Assert.Equal(2, terminal.Loyalty.Balance(Kiosk.CoffeeGift));
+        }
+
+        [Fact]
+        public void AHoldThatFailsAfterTheCancelIsStoredAsNotHeld()
+        {
+            foreach (var breakService in new Action<Terminal>[]
+                     {
+                         t => t.Loyalty.Guests[0].Customer.Bonuses.Single(b => b.Oid == Kiosk.Dessert).Value = 0,
+                         t => t.Front.RegisterExternalOperation<HoldRequest, HoldResponse>("DranoLiaLoyalty", "Hold", _ => throw new TimeoutException())
+                     })
+            {
+                using var terminal = Kiosk.Start();
+                terminal.CheckGuest(Kiosk.Order1);
+                terminal.Select(Kiosk.Order1, (Kiosk.Dessert, new[] { Kiosk.IceCream }), (Kiosk.CoffeeGift, new[] { Kiosk.Coffee }));
+                breakService(terminal);
+
+                terminal.DeleteItem(Kiosk.Order1, terminal.Order(Kiosk.Order1).Gifts().Single(g => g.Product.Id == Kiosk.Coffee).Id);
+
+                Assert.False(terminal.Holds(Kiosk.Order1).IsHold);
+            }
+        }
+
+        [Fact]
+        public void HoldsFollowTheOrderAsItIsAfterThePause()
+        {
+            using var terminal = Kiosk.Start();
+            terminal.CheckGuest(Kiosk.Order1);
+            terminal.Select(Kiosk.Order1, (Kiosk.Dessert, new[] { Kiosk.IceCream }));
+
+            var order = terminal.Order(Kiosk.Order1);
+            var session = terminal.Front.CreateEditSession();
+            session.DeleteOrderItem(order, order.Gifts().Single());
+            terminal.Front.SubmitChanges(session, terminal.Front.GetDefaultCredentials());
+            terminal.Select(Kiosk.Order1, (Kiosk.Dessert, new[] { Kiosk.IceCream }), (Kiosk.CoffeeGift, new[] { Kiosk.Coffee }));
+
+            Assert.Equal(Kiosk.CoffeeGift, terminal.Holds(Kiosk.Order1).HoldItems.Single().OfferGroupId);
+            Assert.Equal((1, 1), (terminal.Loyalty.Balance(Kiosk.Dessert), terminal.Loyalty.Balance(Kiosk.CoffeeGift)));
         }
 
         [Fact]

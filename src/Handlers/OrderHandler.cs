@@ -72,10 +72,12 @@ namespace ObriRel.DranoLia.Handlers
         {
             try
             {
-                // The pause lets pending order edits settle before the items are read; together
+                // The pause lets pending order edits settle before the order is read again; together
                 // with OnOrderChanged each update waits 1.5 s on the notification thread.
                 Thread.Sleep(1000);
                 _logger.Info($"Start UpdateHoldItemsByCurrentOrder");
+
+                order = PluginContext.Operations.TryGetOrderById(order.Id) ?? order;
 
                 var orderItems = order.Items.OfType<IOrderProductItem>().ToList();
                 var currentItemIds = orderItems.Select(p => p.Id.ToString()).ToHashSet();
@@ -116,7 +118,7 @@ namespace ObriRel.DranoLia.Handlers
 
                 // A hold with no products left is dropped entirely, so it is not re-held with its
                 // old Amount.
-                holdInfo.HoldItems.RemoveAll(h => h.OfferItemsByProductId.Count == 0);
+                holdInfo.HoldItems.RemoveAll(h => h.OfferItemsByProductId?.Count == 0);
 
                 var holdinfoData = JsonConvert.SerializeObject(holdInfo);
 
@@ -151,15 +153,13 @@ namespace ObriRel.DranoLia.Handlers
                         DateTime.Now,
                         holdItems);
 
-                    // Hold returns null when the external call fails, so this dereference can
-                    // throw and land in the catch below.
-                    if (!response.Success)
+                    // Hold returns null when the external call fails; like a rejected hold, the
+                    // info is then stored as not held, since the old hold is already cancelled.
+                    if (response == null || !response.Success)
                     {
                         holdInfo.IsHold = false;
-                        // On a rejected hold the pre-change info is written back even though it
-                        // was already cancelled, so stored data and the service can disagree.
-                        _externalProcessorHelper.AddHoldInfoExternalData(order.Id, previousHoldInfo, externalDataKey);
-                        _logger.Error($"Error while holding bonuses {response.ErrorDescription}");
+                        _externalProcessorHelper.AddHoldInfoExternalData(order.Id, holdInfo, externalDataKey);
+                        _logger.Error($"Error while holding bonuses {response?.ErrorDescription}");
                     }
                     else
                     {
@@ -362,8 +362,8 @@ namespace ObriRel.DranoLia.Handlers
 
                 _logger.Info($"Discount {discountType.Name} added to order.");
 
-                // Up to 5 attempts one second apart on lock or modification conflicts; after the
-                // fifth failure the method returns without an error and holdItems stay unchanged.
+                // Up to 5 attempts one second apart on lock or modification conflicts; the fifth
+                // failure is rethrown, so the caller learns that no gift was added.
                 for (int i = 1; i <= 5; i++)
                 {
                     try
@@ -397,7 +397,7 @@ namespace ObriRel.DranoLia.Handlers
                         if (i == 5)
                         {
                             PluginContext.Log.Error($"SubmitChanges failed after maximum retry count.");
-                            break;
+                            throw;
                         }
 
                         Thread.Sleep(1000);
@@ -408,7 +408,7 @@ namespace ObriRel.DranoLia.Handlers
                         if (i == 5)
                         {
                             PluginContext.Log.Error($"SubmitChanges failed after maximum retry count.");
-                            break;
+                            throw;
                         }
 
                         Thread.Sleep(1000);
