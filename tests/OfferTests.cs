@@ -48,6 +48,20 @@ namespace ObriRel.DranoLia.Tests
         }
 
         [Fact]
+        public void GroupsLeftAsTheyWereStayHeldWhenAnotherChanges()
+        {
+            using var terminal = Kiosk.Start();
+            terminal.CheckGuest(Kiosk.Order1);
+            terminal.Select(Kiosk.Order1, (Kiosk.Dessert, new[] { Kiosk.IceCream }), (Kiosk.CoffeeGift, new[] { Kiosk.Coffee }));
+
+            terminal.Select(Kiosk.Order1, (Kiosk.Dessert, new Guid[0]), (Kiosk.CoffeeGift, new[] { Kiosk.Coffee }));
+            Assert.Equal((1, 1), (terminal.Loyalty.Balance(Kiosk.Dessert), terminal.Loyalty.Balance(Kiosk.CoffeeGift)));
+
+            terminal.Select(Kiosk.Order1, (Kiosk.CoffeeGift, new Guid[0]));
+            Assert.Equal((1, 2), (terminal.Loyalty.Balance(Kiosk.Dessert), terminal.Loyalty.Balance(Kiosk.CoffeeGift)));
+        }
+
+        [Fact]
         public void ARefusedHoldAddsNoGift()
         {
             using var terminal = Kiosk.Start();

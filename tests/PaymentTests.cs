@@ -69,6 +69,39 @@ namespace ObriRel.DranoLia.Tests
             Assert.False(helper.ValidateKioskPaymentType(Type(true, true), Type(false, true)));
             Assert.False(helper.ValidateKioskPaymentType(Type(true, false), Type(true, true)));
             Assert.True(helper.ValidateKioskPaymentType(Type(true, false, asDiscount: true), Type(true, true)));
+            Assert.True(helper.ValidateKioskPaymentType(Type(true, false), Type(true, true, asDiscount: true)));
+            Assert.True(helper.ValidateKioskPaymentType(new PaymentType { IsCombinable = true, ProcessAsDiscount = true }, Type(true, true)));
+        }
+
+        [Fact]
+        public void AGuestWithoutMoneyBonusesHasNoPointsAndCannotPayWithThem()
+        {
+            using var terminal = Kiosk.Start();
+            terminal.Initialize(Kiosk.CardPayment);
+            terminal.Loyalty.Guests[0].Customer.Bonuses.RemoveAll(b => b.Oid == Kiosk.Money);
+            terminal.CheckGuest(Kiosk.Order1);
+
+            var guest = terminal.Call<LoyaltyIdentifyGuestResponse>("IdentifyGuest", new LoyaltyIdentifyGuestRequest { OrderId = Kiosk.Order1 });
+            var auth = terminal.Call<LoyaltyHoldAuthResponse>("HoldAuth", new LoyaltyHoldAuthRequest { OrderId = Kiosk.Order1 });
+
+            Assert.Equal((0, false), (guest.WalletToReturn.Balance, guest.PointsEnabled));
+            Assert.Equal(0, auth.Points);
+            Assert.Equal(2041, Kiosk.Refused(() => terminal.HoldPayment(Kiosk.Order1, 10000)));
+            Assert.Empty(terminal.Order(Kiosk.Order1).Payments);
+        }
+
+        [Fact]
+        public void AHoldCallThatGetsNoResponseIsRefused()
+        {
+            using var terminal = Kiosk.Start();
+            terminal.Initialize(Kiosk.CardPayment);
+            terminal.CheckGuest(Kiosk.Order1);
+            terminal.Front.RegisterExternalOperation<HoldRequest, HoldResponse>("DranoLiaLoyalty", "Hold", _ => throw new TimeoutException());
+
+            Assert.Equal(2041, Kiosk.Refused(() => terminal.Select(Kiosk.Order1, (Kiosk.Dessert, new[] { Kiosk.IceCream }))));
+            Assert.False(terminal.Holds(Kiosk.Order1).IsHold);
+            Assert.Equal(2041, Kiosk.Refused(() => terminal.HoldPayment(Kiosk.Order1, 10000)));
+            Assert.Empty(terminal.Order(Kiosk.Order1).Payments);
         }
 
         [Fact]

@@ -161,14 +161,14 @@ namespace ObriRel.DranoLia.Processors
 
             var typeBonusMoney = _externalOperationKioskHelper.GetTypeBonusMoney(customerInfo);
 
-            var percentAllowed = typeBonusMoney.PercentLimit ?? 1;
+            var percentAllowed = typeBonusMoney?.PercentLimit ?? 1;
 
             return new LoyaltyHoldAuthResponse
             {
                 PaymentTypeId = Guid.Empty,
                 ExtPaymentValidate = "",
                 MaxSum = (int)(percentAllowed * order.ResultSum * 100),
-                Points = (int)typeBonusMoney.Value.Value * 100,
+                Points = (int)(typeBonusMoney?.Value ?? 0) * 100,
                 PointsEquiv = 0,
                 Messages = new List<Message>(),
                 PaymentSystemKey = ""
@@ -196,9 +196,9 @@ namespace ObriRel.DranoLia.Processors
                 // 12345 becomes 123 whole bonus units and the remaining 45 are never held.
                 var paymentAmount = (int)(loyaltyHoldPaymentRequest.PaymentSum / 100m);
 
-                // Throws NullReferenceException when the guest has no bonus account of type
-                // "Money", because .Oid is read from a null FirstOrDefault result.
-                var groupId = customerInfo.Bonuses.FirstOrDefault(i => i.BonusClass.Type == "Money").Oid;
+                // A guest with no bonus account of type "Money" has nothing to pay with.
+                var groupId = customerInfo.Bonuses.FirstOrDefault(i => i.BonusClass.Type == "Money")?.Oid
+                              ?? throw new ExternalOperationException(2041, "The guest has no bonus account of type Money");
 
                 var items = new List<HoldBonusItemRequest>
                 {
@@ -216,7 +216,7 @@ namespace ObriRel.DranoLia.Processors
 
                 var holdResponse = _externalProcessor.Hold(orderId, customerInfo.Code, BonusType.Money, DateTime.Now, items);
 
-                if (holdResponse.Success)
+                if (holdResponse?.Success == true)
                 {
                     // The new hold is recorded and stored in order external data before any later
                     // check can throw, so the failure paths below can still find and release it.
@@ -320,12 +320,12 @@ namespace ObriRel.DranoLia.Processors
                     };
                 }
 
-                // This path is reached only when the hold failed; the hold info is saved after the
-                // CancelHold above so the stored state matches the service.
+                // This path is reached only when the hold failed or the call gave no response; the
+                // hold info is saved after the CancelHold above so the stored state matches the service.
                 _externalOperationKioskHelper.AddHoldInfoExternalData(loyaltyHoldPaymentRequest.OrderId, bonusHold,
                     PaymentItemDataKey);
 
-                throw new ExternalOperationException(2041, holdResponse.UserMessage);
+                throw new ExternalOperationException(2041, holdResponse?.UserMessage);
             }
             catch (ConstraintViolationException e)
             {
@@ -453,12 +453,12 @@ namespace ObriRel.DranoLia.Processors
                 CustomerEmail = customerInfo.Email,
                 WalletToReturn = new WalletToReturn
                 {
-                    Balance = (int)_externalOperationKioskHelper.GetTypeBonusMoney(customerInfo).Value,
+                    Balance = (int)(_externalOperationKioskHelper.GetTypeBonusMoney(customerInfo)?.Value ?? 0),
                     Id = Guid.NewGuid(),
                     Name = customerInfo.FirstName,
                     Type = "BONUS"
                 },
-                PointsEnabled = _externalOperationKioskHelper.GetTypeBonusMoney(customerInfo).Value > 0,
+                PointsEnabled = _externalOperationKioskHelper.GetTypeBonusMoney(customerInfo)?.Value > 0,
                 LockCode = "",
                 Verified = true,
                 Messages = new List<Message>(),
@@ -654,6 +654,8 @@ namespace ObriRel.DranoLia.Processors
                             Amount = offerGroup.Offers.Count,
                             OfferItemsByProductId = new Dictionary<string, List<OfferItem>>()
                         });
+                    else
+                        existingBonusHold.Amount = offerGroup.Offers.Count;
 
                     holdItems.Add(new HoldBonusItemRequest
                     {
@@ -667,27 +669,35 @@ namespace ObriRel.DranoLia.Processors
 
             if (!holdItems.Any()) return response;
 
+            // All current gift holds for the order are released before the new request, so the
+            // groups that did not change are held again with their stored amounts.
+            holdItems.AddRange(bonusHold.HoldItems
+                .Where(h => holdItems.All(i => i.AccountRef != h.OfferGroupId))
+                .Select(h => new HoldBonusItemRequest { AccountRef = h.OfferGroupId, Amount = h.Amount })
+                .ToList());
+
             _logger.Info("[SelectOffersOperation] Final Hold Request: " + JsonConvert.SerializeObject(holdItems));
 
-            // All current gift holds for the order are released before the new request; unchanged
-            // groups that are held again are not in holdItems and so are not re-reserved.
             _externalOperationKioskHelper.CancelHold(selectOffersRequest.OrderId, bonusHold, code, BonusType.Ware);
 
             if (!holdItems.Any()) return response;
 
             var holdResponse = _externalProcessor.Hold(selectOffersRequest.OrderId, code, BonusType.Ware, DateTime.Now, holdItems);
 
-            // On failure the hold is marked as not held and saved, since the cancel above already
-            // released the previous reservation.
-            if (!holdResponse.Success)
+            // On failure (a refusal, or no response when the call fails) the hold is marked as not
+            // held and saved, since the cancel above already released the previous reservation.
+            if (holdResponse == null || !holdResponse.Success)
             {
                 bonusHold.IsHold = false;
                 _externalOperationKioskHelper.AddHoldInfoExternalData(orderId, bonusHold, OffersDataKey);
-                throw new ExternalOperationException(2041, holdResponse.UserMessage ?? "Ошибка при отправке запроса.");
+                throw new ExternalOperationException(2041, holdResponse?.UserMessage ?? "Ошибка при отправке запроса.");
             }
 
             bonusHold.IsHold = true;
             bonusHold.CustomerCode = code;
+
+            foreach (var hold in bonusHold.HoldItems)
+                hold.Ref = holdResponse.Items.FirstOrDefault(i => i.AccountRef == hold.OfferGroupId)?.Ref ?? hold.Ref;
 
             var giftsToAdd = new List<(string key, string comment)>();
             var giftsToRemove = new List<string>();

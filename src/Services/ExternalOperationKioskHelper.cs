@@ -199,7 +199,7 @@ namespace ObriRel.DranoLia.Services
                                       paymentTypeKiosk.IsCombinable &&
                                       (paymentTypeNM.PrintCheque == paymentTypeKiosk.PrintCheque ||
                                        paymentTypeNM.FiscalizeAsDiscount || paymentTypeKiosk.ProcessAsDiscount ||
-                                       paymentTypeNM.FiscalizeAsDiscount || paymentTypeKiosk.ProcessAsDiscount);
+                                       paymentTypeKiosk.FiscalizeAsDiscount || paymentTypeNM.ProcessAsDiscount);
             // Reference loops are ignored so serializing Front API payment objects does not throw.
             if (Properties.Settings.Default.FullLogging) 
             {
