@@ -696,6 +696,7 @@ namespace ObriRel.DranoLia.Processors
             bonusHold.IsHold = true;
             bonusHold.CustomerCode = code;
 
+            // Every stored group was held again above, so each takes its new Ref.
             foreach (var hold in bonusHold.HoldItems)
                 hold.Ref = holdResponse.Items.FirstOrDefault(i => i.AccountRef == hold.OfferGroupId)?.Ref ?? hold.Ref;
 
@@ -706,13 +707,6 @@ namespace ObriRel.DranoLia.Processors
             {
                 var existingBonusHold = bonusHold.HoldItems
                     .FirstOrDefault(i => i.OfferGroupId == offerGroup.OfferGroupId);
-
-                // Throws when a selected group was unchanged and has no stored entry, because
-                // existingBonusHold is then null.
-                var responseHoldItem = holdResponse.Items.FirstOrDefault(i => i.AccountRef == existingBonusHold.OfferGroupId);
-
-                if (responseHoldItem != null)
-                    existingBonusHold.Ref = responseHoldItem.Ref;
 
                 var existingBonusHoldIds = existingBonusHold.OfferItemsByProductId.Keys?.ToList()
                                            ?? new List<string>();
