@@ -94,11 +94,11 @@ namespace ObriRel.DranoLia.Tests
             var menu = DependencyInjectionContainer.GetService<IJsonDataStorage>();
             menu.LoadCurrentMenu();
 
-            Assert.Equal(Kiosk.IceCream, menu.GetProductNumber("2001"));
-            Assert.Equal(Guid.Empty, menu.GetProductNumber("2002"));
-            Assert.Equal(Guid.Empty, menu.GetProductNumber("2003"));
-            Assert.True(menu.GetProductId(Kiosk.Coffee.ToString()));
-            Assert.False(menu.GetProductId("30000000-0000-0000-0000-000000000006"));
+            Assert.Equal(Kiosk.IceCream, menu.GetProductIdBySku("2001"));
+            Assert.Equal(Guid.Empty, menu.GetProductIdBySku("2002"));
+            Assert.Equal(Guid.Empty, menu.GetProductIdBySku("2003"));
+            Assert.True(menu.IsProductInMenu(Kiosk.Coffee.ToString()));
+            Assert.False(menu.IsProductInMenu("30000000-0000-0000-0000-000000000006"));
         }
     }
 }

@@ -327,7 +327,7 @@ namespace ObriRel.DranoLia.Handlers
                 {
                     // Offers whose product is absent from the loaded menu are skipped with a
                     // warning rather than failing the whole batch.
-                    if (!jsonData.GetProductId(offer.Id))
+                    if (!jsonData.IsProductInMenu(offer.Id))
                     {
                         _logger.Warn($"Gift product not found for Id {offer}");
                         continue;

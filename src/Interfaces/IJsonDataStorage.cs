@@ -9,7 +9,7 @@ namespace ObriRel.DranoLia.Interfaces
         /// <summary>
         /// Stores one JSON string; the Load methods read back per-operation payloads.
         /// </summary>
-        void SaveJson(string date);
+        void SaveJson(string data);
 
         string LoadJsonGetCustomer();
 
@@ -23,8 +23,8 @@ namespace ObriRel.DranoLia.Interfaces
         /// <summary>
         /// Maps a SKU string to a product Guid.
         /// </summary>
-        Guid GetProductNumber(string sku);
-        bool GetProductId(string id);
+        Guid GetProductIdBySku(string sku);
+        bool IsProductInMenu(string id);
 
     }
 }

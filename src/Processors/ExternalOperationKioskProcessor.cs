@@ -389,7 +389,7 @@ namespace ObriRel.DranoLia.Processors
                 {
                     bonus.BonusClass.Wares.Remove(ware);
 
-                    var wareId = menu.GetProductNumber(ware);
+                    var wareId = menu.GetProductIdBySku(ware);
 
                     if (wareId == Guid.Empty)
                         skippedProductIds.Add(ware);

@@ -112,30 +112,30 @@ public class FileJsonDataStorage : IJsonDataStorage
 
     public string LoadJsonGetCustomer()
     {
-        return LoadFille(_filePathCustomerInfo);
+        return LoadFile(_filePathCustomerInfo);
     }
 
 
     public string LoadQrCode()
     {
-        return LoadFille(_filePathQrCode);
+        return LoadFile(_filePathQrCode);
     }
 
     public string LoadJsonCancelHold()
     {
-        return LoadFille(_filePathCancelHold);
+        return LoadFile(_filePathCancelHold);
     }
 
     public string LoadJsonHold()
     {
-        return LoadFille(_filePathHold);
+        return LoadFile(_filePathHold);
     }
 
     /// <summary>
     /// Returns an empty string both when the file is missing and when reading fails, so callers
     /// cannot tell an empty file from an error.
     /// </summary>
-    public string LoadFille(string filePath)
+    public string LoadFile(string filePath)
     {
         try
         {
@@ -172,7 +172,7 @@ public class FileJsonDataStorage : IJsonDataStorage
 
     /// <summary>
     /// Re-reads the file on every call and refreshes the cached menu that product lookups use, so
-    /// it must run before GetProductNumber or GetProductId.
+    /// it must run before GetProductIdBySku or IsProductInMenu.
     /// </summary>
     public CurrentMenu? LoadCurrentMenu()
     {
@@ -206,21 +206,21 @@ public class FileJsonDataStorage : IJsonDataStorage
     /// loaded, the number is unknown, the product is missing in the front, or it is on the stop
     /// list.
     /// </summary>
-    public Guid GetProductNumber(string sku)
+    public Guid GetProductIdBySku(string sku)
     {
         try
         {
             if (_currentMenu == null)
             {
-                _logger.Error($"СurrentMenu is null. Check the file at {_filePathCurrentMenu}");
+                _logger.Error($"CurrentMenu is null. Check the file at {_filePathCurrentMenu}");
                 return Guid.Empty;
             }
 
             // If several menu products share the article number, the first one wins; an unknown
             // number becomes Guid.Empty, which the lookup below then rejects.
-            var productCuttentMenu = _currentMenu!.Products.FirstOrDefault(p => p.Number == sku)?.Id ?? Guid.Empty;
+            var productId = _currentMenu.Products.FirstOrDefault(p => p.Number == sku)?.Id ?? Guid.Empty;
 
-            var product = PluginContext.Operations.TryGetProductById(productCuttentMenu);
+            var product = PluginContext.Operations.TryGetProductById(productId);
 
             if (product == null)
             {
@@ -237,7 +237,7 @@ public class FileJsonDataStorage : IJsonDataStorage
                 return Guid.Empty;
             }
 
-            return productCuttentMenu;
+            return productId;
         }
         catch (Exception ex)
         {
@@ -250,13 +250,13 @@ public class FileJsonDataStorage : IJsonDataStorage
     /// True only when the id appears in the cached menu; if the menu was never loaded the null
     /// access is caught and false is returned.
     /// </summary>
-    public bool GetProductId(string id)
+    public bool IsProductInMenu(string id)
     {
         try
         {
-            var productCuttentMenu = _currentMenu!.Products.FirstOrDefault(p => p.Id.ToString() == id);
+            var menuProduct = _currentMenu!.Products.FirstOrDefault(p => p.Id.ToString() == id);
 
-            return productCuttentMenu != null;
+            return menuProduct != null;
         }
         catch (Exception ex)
         {

@@ -20,7 +20,7 @@ namespace ObriRel.DranoLia.DTOs.KioskProduct
         public List<Group> Groups { get; set; }
 
         [JsonProperty("products")]
-        public List<ProductCuttentMenu> Products { get; set; }
+        public List<ProductCurrentMenu> Products { get; set; }
 
         [JsonProperty("promoDish")]
         public object PromoDish { get; set; }

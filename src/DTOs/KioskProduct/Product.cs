@@ -6,7 +6,7 @@ namespace ObriRel.DranoLia.DTOs.KioskProduct
     /// <summary>
     /// A product of the kiosk's current menu: its front id and article number.
     /// </summary>
-    public class ProductCuttentMenu
+    public class ProductCurrentMenu
     {
         [JsonProperty("id")]
         public Guid Id { get; set; }
