@@ -120,11 +120,11 @@ namespace ObriRel.DranoLia.Handlers
                 // old Amount.
                 holdInfo.HoldItems.RemoveAll(h => h.OfferItemsByProductId?.Count == 0);
 
-                var holdinfoData = JsonConvert.SerializeObject(holdInfo);
+                var holdInfoAfter = JsonConvert.SerializeObject(holdInfo);
 
                 // Nothing is sent to the loyalty service unless pruning actually changed the hold
                 // info.
-                if (holdInfoBefore != holdinfoData)
+                if (holdInfoBefore != holdInfoAfter)
                 {
                     _logger.Info($"Current list of hold gifts {holdInfoBefore}");
                     _logger.Info($"Current list of gifts in the order {JsonConvert.SerializeObject(currentItemIds)}");
@@ -205,10 +205,10 @@ namespace ObriRel.DranoLia.Handlers
                 // Reloads the order so item statuses and revisions are current before deleting.
                 order = PluginContext.Operations.GetOrderById(order.Id);
 
-                var itemsToDeleted = order.Items.OfType<IOrderProductItem>().ToList()
+                var itemsToDelete = order.Items.OfType<IOrderProductItem>()
                     .Where(i => offers.Contains(i.Product.Id.ToString())).ToList();
 
-                foreach (var item in itemsToDeleted)
+                foreach (var item in itemsToDelete)
                 {
                     var holds = holdItems.Where(i =>
                         i.OfferItemsByProductId.ContainsKey(item.Product.Id.ToString()));
@@ -222,7 +222,7 @@ namespace ObriRel.DranoLia.Handlers
                         {
                             // If deletion throws, the flag is not set and the exception is
                             // rethrown as ExternalOperationException.
-                            DeletedItem(os, order, credentials, item);
+                            DeleteItem(os, order, credentials, item);
                             offerItem.IsDeleted = true;
                         }
                     }
@@ -247,7 +247,7 @@ namespace ObriRel.DranoLia.Handlers
         /// Added items are deleted directly; printed items need DeletePrintedOrderItems with a
         /// removal type that writes nothing off.
         /// </summary>
-        private void DeletedItem(IOperationService os, IOrder order, ICredentials credentials, IOrderProductItem item)
+        private void DeleteItem(IOperationService os, IOrder order, ICredentials credentials, IOrderProductItem item)
         {
             if (item.Status == OrderItemStatus.Added)
             {

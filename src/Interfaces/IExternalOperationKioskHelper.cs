@@ -17,7 +17,7 @@ namespace ObriRel.DranoLia.Interfaces
         /// </summary>
         ExternalDataHoldInfo? GetHoldInfoFromExternalData(IOrder order, string key = "DranoLiaOffersInfo");
         void AddHoldInfoExternalData(Guid orderId,
-            ExternalDataHoldInfo? previousHoldInfo, string key = "DranoLiaOffersInfo");
+            ExternalDataHoldInfo? holdInfo, string key = "DranoLiaOffersInfo");
 
         CustomerBonus GetTypeBonusMoney(CustomerResponse customerInfo);
 

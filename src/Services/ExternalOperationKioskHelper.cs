@@ -37,8 +37,6 @@ namespace ObriRel.DranoLia.Services
             {
                 PluginContext.Log.Info("Start RemoveGiftItemsAndDiscount");
 
-                PluginContext.Operations.GetDefaultCredentials();
-
                 var discountToDelete = order.Discounts.FirstOrDefault(i => i.DiscountType.Id == Properties.Settings.Default.GiftItemDiscountId);
 
                 if (discountToDelete != null)
@@ -61,7 +59,7 @@ namespace ObriRel.DranoLia.Services
 
                     if (orderItem != null)
                     {
-                        DeletedItem(order, orderItem, editSession);
+                        DeleteItem(order, orderItem, editSession);
                         PluginContext.Log.Info($"The position {orderItem.Product.Name}[{orderItem.Product.Id}] has been successfully deleted.");
                     }
                 }
@@ -94,11 +92,11 @@ namespace ObriRel.DranoLia.Services
             return new ExternalDataHoldInfo { HoldItems = new List<HoldItem>() };
         }
 
-        public void AddHoldInfoExternalData(Guid orderId, ExternalDataHoldInfo previousHoldInfo, string key = DranoLiaPlugin.ExternalDataKeyGiftHoldInfo)
+        public void AddHoldInfoExternalData(Guid orderId, ExternalDataHoldInfo holdInfo, string key = DranoLiaPlugin.ExternalDataKeyGiftHoldInfo)
         {
             var order = PluginContext.Operations.TryGetOrderById(orderId);
 
-            PluginContext.Operations.AddOrderExternalData(key, JsonConvert.SerializeObject(previousHoldInfo), false,  order, _credentials);
+            PluginContext.Operations.AddOrderExternalData(key, JsonConvert.SerializeObject(holdInfo), false, order, _credentials);
         }
 
         /// <summary>
@@ -171,14 +169,14 @@ namespace ObriRel.DranoLia.Services
             var order = PluginContext.Operations.TryGetOrderById(orderId) ??
                         throw new ExternalOperationException(ExternalOrderCannotGetByIdCode,$"Cannot get order by id: {orderId}");
 
-            string JsonCustomerInfo = PluginContext.Operations.TryGetOrderExternalDataByKey(order, DranoLiaPlugin.ExternalDataKeyCustomerInfo);
+            string jsonCustomerInfo = PluginContext.Operations.TryGetOrderExternalDataByKey(order, DranoLiaPlugin.ExternalDataKeyCustomerInfo);
 
-            if (string.IsNullOrEmpty(JsonCustomerInfo))
+            if (string.IsNullOrEmpty(jsonCustomerInfo))
             {
                 throw new ExternalOperationException(ExternalOrderCannotGetByIdCode, $"Order not contains identify external data!");
             }
 
-            return JsonConvert.DeserializeObject<CustomerResponse>(JsonCustomerInfo) ?? 
+            return JsonConvert.DeserializeObject<CustomerResponse>(jsonCustomerInfo) ?? 
                    throw new ExternalOperationException(ExternalOrderCannotGetByIdCode, $"Cannot deserialize order external data to type {nameof(CustomerResponse)}");
         }
 
@@ -285,13 +283,13 @@ namespace ObriRel.DranoLia.Services
         {
             var order = PluginContext.Operations.GetOrderById(orderId);
 
-            var holdGifstExternalData = GetHoldInfoFromExternalData(order, DranoLiaPlugin.ExternalDataKeyGiftHoldInfo);
-            var HoldBonusExternalData = GetHoldInfoFromExternalData(order, DranoLiaPlugin.ExternalDataKeyBonusHoldInfo);
-            if (!CancelHold(orderId, holdGifstExternalData, holdGifstExternalData.CustomerCode))
+            var holdGiftsExternalData = GetHoldInfoFromExternalData(order, DranoLiaPlugin.ExternalDataKeyGiftHoldInfo);
+            var holdBonusExternalData = GetHoldInfoFromExternalData(order, DranoLiaPlugin.ExternalDataKeyBonusHoldInfo);
+            if (!CancelHold(orderId, holdGiftsExternalData, holdGiftsExternalData.CustomerCode))
             {
                 return false;
             }
-            if (!CancelHold(orderId, HoldBonusExternalData, HoldBonusExternalData.CustomerCode, BonusType.Money))
+            if (!CancelHold(orderId, holdBonusExternalData, holdBonusExternalData.CustomerCode, BonusType.Money))
             {
                 return false; 
             }
@@ -321,7 +319,7 @@ namespace ObriRel.DranoLia.Services
             return false;
         }
 
-        private void DeletedItem(IOrder order, IOrderProductItem item, IEditSession editSession)
+        private void DeleteItem(IOrder order, IOrderProductItem item, IEditSession editSession)
         {
             if (item == null)
             {
@@ -342,7 +340,7 @@ namespace ObriRel.DranoLia.Services
                 PluginContext.Log.Info($"Deleting printed gift item: {item.Product.Name} (ID: {item.Product.Id})");
                 order = PluginContext.Operations.GetOrderById(order.Id);
                 editSession.DeletePrintedOrderItems("Удаление подарочных блюд",
-                    Resto.Front.Api.Data.Orders.WriteoffOptions.WithoutWriteoff(PluginContext.Operations.GetActiveRemovalTypes().Where(rt => rt.WriteoffType == Resto.Front.Api.Data.Orders.WriteoffType.None).First()),
+                    WriteoffOptions.WithoutWriteoff(PluginContext.Operations.GetActiveRemovalTypes().Where(rt => rt.WriteoffType == WriteoffType.None).First()),
                     order, item);
             }
         }
