@@ -6,7 +6,7 @@ namespace ObriRel.DranoLia.Interfaces
 {
     public interface IExternalOperationProcessor
     {
-        CustomerResponse GetCustomer(Guid orderId, string Identifier);
+        CustomerResponse GetCustomer(Guid orderId, string identifier);
 
         /// <summary>
         /// A single call carries a list of items, so every item in the batch uses the same code,

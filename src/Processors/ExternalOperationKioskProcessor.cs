@@ -445,7 +445,7 @@ namespace ObriRel.DranoLia.Processors
                 specialOffers.OfferGroups = offerGroups;
             }
 
-            var response = new LoyaltyIdentifyGuestResponse
+            return new LoyaltyIdentifyGuestResponse
             {
                 CustomerId = priorityAction?.Ref,
                 CustomerName = customerInfo.FirstName,
@@ -464,8 +464,6 @@ namespace ObriRel.DranoLia.Processors
                 Messages = new List<Message>(),
                 SpecialOffers = specialOffers
             };
-
-            return response;
         }
 
         /// <summary>

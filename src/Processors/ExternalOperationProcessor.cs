@@ -32,9 +32,7 @@ namespace ObriRel.DranoLia.Processors
                 Items = items
             };
 
-            var response = CallExternalOperation<HoldRequest, HoldResponse>(request, nameof(Hold));
-
-            return response;
+            return CallExternalOperation<HoldRequest, HoldResponse>(request, nameof(Hold));
         }
 
 
@@ -45,16 +43,13 @@ namespace ObriRel.DranoLia.Processors
                 Items = items
             };
 
-            var response = CallExternalOperation<CancelHoldRequest, CancelHoldResponse>(request, nameof(CancelHold));
-
-            return response;
+            return CallExternalOperation<CancelHoldRequest, CancelHoldResponse>(request, nameof(CancelHold));
         }
 
-        public CustomerResponse GetCustomer(Guid orderId, string Identifier)
+        public CustomerResponse GetCustomer(Guid orderId, string identifier)
         {
-            var request = new CustomerRequest(orderId, Identifier);
-            var response = CallExternalOperation<CustomerRequest, CustomerResponse>(request, nameof(GetCustomer));
-            return response;
+            var request = new CustomerRequest(orderId, identifier);
+            return CallExternalOperation<CustomerRequest, CustomerResponse>(request, nameof(GetCustomer));
         }
 
         /// <summary>
@@ -98,7 +93,7 @@ namespace ObriRel.DranoLia.Processors
             }
             catch (Exception ex)
             {
-                _logger.Error(string.Format("{0} in {1} {2}", "ExternalOperationException", "CallExternalOperation", ex));
+                _logger.Error($"ExternalOperationException in {nameof(CallExternalOperation)} {ex}");
                 return default;
             }
 
@@ -111,13 +106,13 @@ namespace ObriRel.DranoLia.Processors
         /// </summary>
         private bool ShouldRetry(HoldResponse response)
         {
-            bool isValidHold = response.DetailInfo?.Contains("StatusCode=400") == true;
+            bool is400 = response.DetailInfo?.Contains("StatusCode=400") == true;
             bool is429 = response.DetailInfo?.Contains("StatusCode=429") == true;
             bool is5xx = response.DetailInfo?.Contains("StatusCode=5") == true;
             bool is203 = response.DetailInfo?.Contains("StatusCode=203") == true;
             bool noPreviousHold = response.DetailInfo?.Contains("бонусы не были предварительно захолдированы") == false;
 
-            return (isValidHold || is429 || is5xx || is203) && noPreviousHold;
+            return (is400 || is429 || is5xx || is203) && noPreviousHold;
         }
 
     }

@@ -55,7 +55,7 @@ public static class DependencyInjectionContainer
         }
 
         throw new InvalidOperationException(
-            "DI container has not been initialized. Call DIContainer.Initialize before using it.");
+            "DI container has not been initialized. Call DependencyInjectionContainer.Initialize before using it.");
     }
 
     /// <summary>
