@@ -197,7 +197,7 @@ namespace ObriRel.DranoLia.Processors
                 var paymentAmount = (int)(loyaltyHoldPaymentRequest.PaymentSum / 100m);
 
                 // A guest with no bonus account of type "Money" has nothing to pay with.
-                var groupId = customerInfo.Bonuses.FirstOrDefault(i => i.BonusClass.Type == "Money")?.Oid
+                var groupId = _externalOperationKioskHelper.GetTypeBonusMoney(customerInfo)?.Oid
                               ?? throw new ExternalOperationException(2041, "The guest has no bonus account of type Money");
 
                 var items = new List<HoldBonusItemRequest>
