@@ -4,6 +4,7 @@ using System.Linq;
 using Get.Component.ExternalOperations.Exeptions;
 using Get.Component.KioskExternalOperations.Enums;
 using Get.Component.KioskExternalOperations.Models.Common.Requests;
+using Get.Component.KioskExternalOperations.Models.Common.Responses;
 using Get.Component.KioskExternalOperations.Models.Loyalty.DTOs;
 using Get.Component.KioskExternalOperations.Models.Loyalty.Requests;
 using Get.Component.KioskExternalOperations.Models.Loyalty.Responses;
@@ -38,8 +39,8 @@ namespace ObriRel.DranoLia.Tests
 
         public static int Refused(Action call) => Assert.Throws<ExternalOperationException>(call).Code;
 
-        public static Get.Component.KioskExternalOperations.Models.Common.Responses.InitializeExternalPluginResponse Initialize(this Terminal terminal, Guid paymentType, string version = "2.5.0") =>
-            terminal.Call<Get.Component.KioskExternalOperations.Models.Common.Responses.InitializeExternalPluginResponse>("InitializeExternalPlugin", new InitializeExternalPluginRequest
+        public static InitializeExternalPluginResponse Initialize(this Terminal terminal, Guid paymentType, string version = "2.5.0") =>
+            terminal.Call<InitializeExternalPluginResponse>("InitializeExternalPlugin", new InitializeExternalPluginRequest
             {
                 KioskPluginVersion = Version.Parse(version),
                 MinimalSupportedKioskPluginVersion = new Version(2, 0),
